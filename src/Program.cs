@@ -34,7 +34,11 @@ namespace EditRegistKey
 
                 object value = replaceSpecialStr(keyValue.Value);
 
-                if (value is int || value is long)
+                if (value is long && ((long)value > int.MaxValue || (long)value < int.MinValue))
+                {
+                    regKey.SetValue(keyValue.Key, value, RegistryValueKind.QWord);
+                }
+                else if (value is int || value is long)
                 {
                     regKey.SetValue(keyValue.Key, int.Parse(value.ToString()));
                 }

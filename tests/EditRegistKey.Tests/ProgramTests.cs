@@ -92,12 +92,14 @@ namespace EditRegistKey.Tests
         [Fact]
         public void IntegersAreDWordAndTextIsString()
         {
-            Run(Write("[" + Entry(RootKey.HKEY_CURRENT_USER, "{\"Key\":\"Count\",\"Value\":42},{\"Key\":\"Text\",\"Value\":\"42\"}") + "]"));
+            Run(Write("[" + Entry(RootKey.HKEY_CURRENT_USER, "{\"Key\":\"Count\",\"Value\":42},{\"Key\":\"Big\",\"Value\":5000000000},{\"Key\":\"Text\",\"Value\":\"42\"}") + "]"));
 
             using (var regKey = Registry.CurrentUser.OpenSubKey(subKeyPath))
             {
                 Assert.Equal(RegistryValueKind.DWord, regKey.GetValueKind("Count"));
                 Assert.Equal(42, regKey.GetValue("Count"));
+                Assert.Equal(RegistryValueKind.QWord, regKey.GetValueKind("Big"));
+                Assert.Equal(5000000000L, regKey.GetValue("Big"));
                 Assert.Equal(RegistryValueKind.String, regKey.GetValueKind("Text"));
             }
         }
