@@ -142,8 +142,10 @@ namespace EditRegistKey
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.Error.WriteLine(ex.Message);
+                Environment.ExitCode = 1;
             }
 
         }

@@ -127,10 +127,16 @@ namespace EditRegistKey.Tests
         {
             string valid = Write("[" + Entry(RootKey.HKEY_CURRENT_USER, "{\"Key\":\"Name\",\"Value\":\"x\"}") + "]");
 
+            Environment.ExitCode = 0;
             Assert.Empty(Run());
             Assert.Empty(Run(valid, valid));
+            Assert.Equal(0, Environment.ExitCode);
             Assert.Empty(Run(Path.Combine(folder, "missing.json")));
+            Assert.Equal(1, Environment.ExitCode);
+            Environment.ExitCode = 0;
             Assert.Empty(Run(Write("not json")));
+            Assert.Equal(1, Environment.ExitCode);
+            Environment.ExitCode = 0;
             Assert.Null(Registry.CurrentUser.OpenSubKey(subKeyPath));
         }
     }
