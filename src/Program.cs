@@ -79,8 +79,7 @@ namespace EditRegistKey
 
                 foreach (var regKeyStrc in regKeyStrcs)
                 {
-                    RootKey rootKey = regKeyStrc.RootKey;
-                    switch (rootKey)
+                    switch (regKeyStrc.RootKey)
                     {
                         case RootKey.HKEY_CLASSES_ROOT:
                             {
